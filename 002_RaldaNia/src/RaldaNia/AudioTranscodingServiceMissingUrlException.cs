@@ -1,0 +1,12 @@
+using System;
+
+namespace RaldaNia
+{
+    [Serializable]
+    class AudioTranscodingServiceMissingUrlException : Exception
+    {
+        public AudioTranscodingServiceMissingUrlException()
+        {
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace RaldaNia
+{
+    [Serializable]
+    public class CacheException : Exception
+    {
+        public CacheException(Exception inner)
+            : base(string.Empty, inner)
+        { }
+
+        public CacheException(string message)
+            : base(message)
+        { }
+    }
+}

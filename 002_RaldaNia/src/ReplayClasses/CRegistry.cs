@@ -1,0 +1,93 @@
+using System;
+using Microsoft.Win32;
+
+namespace ReplayClasses
+{
+	/// <summary>
+	/// Summary description for cRegistry.
+	/// </summary>
+	public class CRegistry
+	{
+		private RegistryKey m_rkBaseKey = Registry.CurrentUser ;
+		private string m_strSubKey = "SOFTWARE\\ReplayPlugin";
+
+		public string SubKey
+		{
+			get { return m_strSubKey; }
+			set { m_strSubKey = value; }
+		}
+
+		public RegistryKey BaseKey
+		{
+			get { return m_rkBaseKey; }
+			set { m_rkBaseKey = value; }
+		}
+
+		public System.Object Read(string strKeyName, System.Object objDefault)
+		{
+	
+			RegistryKey rkRegistryKey = m_rkBaseKey.OpenSubKey(m_strSubKey);
+			if (rkRegistryKey == null)
+			{
+				return objDefault;
+			}
+
+			try
+			{
+				if (rkRegistryKey.GetValue(strKeyName) == null)
+				{
+					return objDefault;
+				}
+				return rkRegistryKey.GetValue(strKeyName);
+			}
+			catch
+			{
+				return objDefault;
+			}
+			
+		}
+		
+		public bool Write(string strKeyName, System.Object Value)
+		{
+			
+			try
+			{
+				//	Setting
+
+				RegistryKey rkRegistrykey = m_rkBaseKey.CreateSubKey(m_strSubKey);
+
+				rkRegistrykey.SetValue(strKeyName,Value);
+
+				return true;
+			}
+			catch
+			{
+				return false;
+			}
+
+		}
+
+		public bool Delete(string strKeyName)
+		{
+			
+			try
+			{
+				//	Setting
+				RegistryKey rkRegistrykey = m_rkBaseKey.CreateSubKey(m_strSubKey);
+
+				if(rkRegistrykey == null)
+				{
+					//The key to delete simply isn't there - that's OK
+					return true;
+				}
+				
+				rkRegistrykey.DeleteValue(strKeyName);
+				return true;
+			}
+			catch
+			{
+				return false;
+			}
+		}
+	}
+}
