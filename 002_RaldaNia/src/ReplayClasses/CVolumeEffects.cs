@@ -28,7 +28,7 @@ namespace ReplayClasses
 				int iStartPos = 0;
 				for(int i=0; i < byAudioBuffer.Length; i+=2)
 				{
-					short iPcmSample = (short) (BitConverter.ToInt16(byAudioBuffer, iStartPos)*dGainLeft);
+					int iPcmSample = (int) (BitConverter.ToInt16(byAudioBuffer, iStartPos)*dGainLeft);
 
 					if (iPcmSample < -MAXSHORT)
 					{
@@ -62,7 +62,7 @@ namespace ReplayClasses
 				for (int i=0; i < byAudioBuffer.Length; i+=4)
 				{
 					//Apply the gain to the audio data
-					short iLeftPcmSample = (short) (BitConverter.ToInt16(byAudioBuffer, iLeftPos) * dGainLeft);
+					int iLeftPcmSample = (int) (BitConverter.ToInt16(byAudioBuffer, iLeftPos) * dGainLeft);
 
 					if (iLeftPcmSample < -MAXSHORT)
 					{
@@ -73,7 +73,7 @@ namespace ReplayClasses
 						iLeftPcmSample = MAXSHORT;
 					}
 
-					short iRightPcmSample = (short) (BitConverter.ToInt16(byAudioBuffer, iRightPos) * dGainRight);
+					int iRightPcmSample = (int) (BitConverter.ToInt16(byAudioBuffer, iRightPos) * dGainRight);
 
 					if (iRightPcmSample < -MAXSHORT)
 					{
@@ -99,8 +99,8 @@ namespace ReplayClasses
 					else
 					{
 						//get the byte representations of the datas
-						byte[] byLeftPcmSamplePos = BitConverter.GetBytes(iLeftPcmSample);
-						byte[] byRightPcmSamplePos = BitConverter.GetBytes(iRightPcmSample);
+						byte[] byLeftPcmSamplePos = BitConverter.GetBytes((short) iLeftPcmSample);
+						byte[] byRightPcmSamplePos = BitConverter.GetBytes((short) iRightPcmSample);
 
 						//Assign them to the correct positon within the audio buffer
 						Array.Copy(byLeftPcmSamplePos, 0, byAudioBuffer, iLeftPos, byLeftPcmSamplePos.Length);

@@ -34,9 +34,10 @@ namespace SRTPReplay
         public uint InputData(InputDataType dataType, ReadOnlySpan<byte> data, uint dataLength)
         {
             
-           var length  = (uint)_decoder.Decrypt(data.ToArray());
+           var packet = data.ToArray();
+           var length  = (uint)_decoder.Decrypt(packet);
             
-            return _converter.InputData(InputDataType.Frame, data, length);
+            return _converter.InputData(InputDataType.RTP, packet, length);
         }
 
         public uint GetNumberOfAvailableSamples()
