@@ -8,13 +8,13 @@ namespace BulkExport.Tests
     /// <summary>
     /// Starts the stand-in recorder in-process on a free loopback port, serving a data folder.
     /// </summary>
-    internal sealed class RecorderStandIn : IDisposable
+    public sealed class RecorderStandIn : IDisposable
     {
         private readonly RecorderServer.RecorderServer m_server;
 
-        public RecorderStandIn(string dataFolder = null)
+        public RecorderStandIn(string dataFolder = null, int port = 0)
         {
-            Port = FreePort();
+            Port = port != 0 ? port : FreePort();
             m_server = new RecorderServer.RecorderServer(dataFolder ?? SampleData);
             m_server.Start(Port);
         }

@@ -6,10 +6,7 @@ using System.Resources;
 using System.Threading;
 using System.Windows;
 
-using Replay.Common.Classes;
-using Replay.Common.Interfaces;
 using ReplayClasses;
-using KeyWatch.CRGeneric.Logging;
 
 namespace ReplayClasses
 {
