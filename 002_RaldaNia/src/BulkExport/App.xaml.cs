@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 
+[assembly: log4net.Config.XmlConfigurator(ConfigFile = "BulkExport_log4net.config", Watch = true)]
+
 namespace BulkExport
 {
     /// <summary>

@@ -590,7 +590,7 @@ namespace BulkExport
                 if(m_sExportErrorLog != "")
                     sPackage = "\n\n" + sPackage;
 
-                WriteOutputLog("Package '" + m_strPackageName + "':");
+                WriteOutputLog(sPackage);
 
                 for(int i = m_iLastExportCallIDPosition; i < m_CurrentExportList.Length; i++)
                 {
