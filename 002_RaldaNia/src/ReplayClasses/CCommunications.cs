@@ -93,7 +93,7 @@ namespace ReplayClasses
                 {
                     throw;
                 }
-                m_bAuthenticated = refusal == null || (refusal.StatusCode != HttpStatusCode.Unauthorized && refusal.StatusCode != HttpStatusCode.Forbidden);
+                m_bAuthenticated = refusal != null && refusal.StatusCode != HttpStatusCode.Unauthorized && refusal.StatusCode != HttpStatusCode.Forbidden;
                 if (refusal != null)
                 {
                     refusal.Close();
