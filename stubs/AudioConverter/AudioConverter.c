@@ -247,7 +247,8 @@ int GetNumberOfAvailableSamples(uintptr_t handle)
     return AvailableSamples(converter);
 }
 
-int ReadOutput(uintptr_t handle, int16_t *sampleBuffer, size_t numberOfSamples)
+/* Copies up to numberOfSamples available samples, interleaved, as 16-bit values into output. */
+static int CopyOutput(uintptr_t handle, uint8_t *output, size_t numberOfSamples)
 {
     Converter *converter = (Converter *)handle;
     if (converter == NULL)
@@ -259,9 +260,15 @@ int ReadOutput(uintptr_t handle, int16_t *sampleBuffer, size_t numberOfSamples)
     {
         size_t frame = converter->readSamples / converter->parties;
         const Channel *channel = &converter->channels[converter->readSamples % converter->parties];
-        sampleBuffer[i] = frame < channel->length ? channel->samples[frame] : 0;
+        int16_t sample = frame < channel->length ? channel->samples[frame] : 0;
+        memcpy(output + 2 * i, &sample, 2);
     }
     return (int)count;
+}
+
+int ReadOutput(uintptr_t handle, int16_t *sampleBuffer, size_t numberOfSamples)
+{
+    return CopyOutput(handle, (uint8_t *)sampleBuffer, numberOfSamples);
 }
 
 int GetNumberOfAvailableBytes(uintptr_t handle)
@@ -272,14 +279,8 @@ int GetNumberOfAvailableBytes(uintptr_t handle)
 
 int ReadOutputBytes(uintptr_t handle, uint8_t *sampleBuffer, size_t numberOfBytes)
 {
-    int16_t sample;
-    size_t read = 0;
-    while (read + 2 <= numberOfBytes && ReadOutput(handle, &sample, 1) == 1)
-    {
-        memcpy(sampleBuffer + read, &sample, 2);
-        read += 2;
-    }
-    return handle == 0 ? Fail("no converter") : (int)read;
+    int samples = CopyOutput(handle, sampleBuffer, numberOfBytes / 2);
+    return samples < 0 ? samples : samples * 2;
 }
 
 int GetOutputFormat(uintptr_t handle, void *buffer, size_t bufferSize)
