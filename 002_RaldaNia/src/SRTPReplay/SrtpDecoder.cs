@@ -15,9 +15,10 @@ namespace BrariTo
         private const int TagLength = 10;
         private const int RtpHeaderLength = 12;
 
-        private readonly byte[] _sessionKey;
+        private readonly Aes _sessionCipher;
+        private readonly ICryptoTransform _sessionEncryptor;
         private readonly byte[] _sessionSalt;
-        private readonly byte[] _authenticationKey;
+        private readonly HMACSHA1 _authentication;
         private bool _hasHighestSequence;
         private ushort _highestSequence;
         private uint _rolloverCounter;
@@ -31,8 +32,9 @@ namespace BrariTo
             }
             byte[] masterKey = keyAndSalt.Take(MasterKeyLength).ToArray();
             byte[] masterSalt = keyAndSalt.Skip(MasterKeyLength).Take(MasterSaltLength).ToArray();
-            _sessionKey = DeriveKey(masterKey, masterSalt, 0, 16);
-            _authenticationKey = DeriveKey(masterKey, masterSalt, 1, 20);
+            _sessionCipher = CreateCipher(DeriveKey(masterKey, masterSalt, 0, 16));
+            _sessionEncryptor = _sessionCipher.CreateEncryptor();
+            _authentication = new HMACSHA1(DeriveKey(masterKey, masterSalt, 1, 20));
             _sessionSalt = DeriveKey(masterKey, masterSalt, 2, 14);
         }
 
@@ -50,20 +52,18 @@ namespace BrariTo
             ushort sequence = (ushort)((packet[2] << 8) | packet[3]);
             uint rolloverCounter = EstimateRolloverCounter(sequence);
 
-            using (var hmac = new HMACSHA1(_authenticationKey))
+            byte[] roc = { (byte)(rolloverCounter >> 24), (byte)(rolloverCounter >> 16), (byte)(rolloverCounter >> 8), (byte)rolloverCounter };
+            _authentication.TransformBlock(packet, 0, rtpLength, null, 0);
+            _authentication.TransformFinalBlock(roc, 0, roc.Length);
+            byte[] tag = _authentication.Hash;
+            int difference = 0;
+            for (int i = 0; i < TagLength; i++)
             {
-                byte[] roc = { (byte)(rolloverCounter >> 24), (byte)(rolloverCounter >> 16), (byte)(rolloverCounter >> 8), (byte)rolloverCounter };
-                hmac.TransformBlock(packet, 0, rtpLength, null, 0);
-                hmac.TransformFinalBlock(roc, 0, roc.Length);
-                int difference = 0;
-                for (int i = 0; i < TagLength; i++)
-                {
-                    difference |= hmac.Hash[i] ^ packet[rtpLength + i];
-                }
-                if (difference != 0)
-                {
-                    throw new CryptographicException("SRTP packet failed authentication");
-                }
+                difference |= tag[i] ^ packet[rtpLength + i];
+            }
+            if (difference != 0)
+            {
+                throw new CryptographicException("SRTP packet failed authentication");
             }
 
             int headerLength = RtpHeaderLength + 4 * (packet[0] & 0x0F);
@@ -83,7 +83,7 @@ namespace BrariTo
             {
                 iv[13 - i] ^= (byte)(index >> (8 * i));
             }
-            ApplyKeyStream(_sessionKey, iv, packet, headerLength, rtpLength - headerLength);
+            ApplyKeyStream(_sessionEncryptor, iv, packet, headerLength, rtpLength - headerLength);
 
             UpdateRolloverCounter(sequence, rolloverCounter);
             return rtpLength;
@@ -125,35 +125,42 @@ namespace BrariTo
             Array.Copy(masterSalt, iv, masterSalt.Length);
             iv[7] ^= label;
             byte[] output = new byte[length];
-            ApplyKeyStream(masterKey, iv, output, 0, length);
+            using (Aes masterCipher = CreateCipher(masterKey))
+            using (ICryptoTransform encryptor = masterCipher.CreateEncryptor())
+            {
+                ApplyKeyStream(encryptor, iv, output, 0, length);
+            }
             return output;
+        }
+
+        /// <summary>
+        /// AES on single blocks, the block cipher under counter mode.
+        /// </summary>
+        private static Aes CreateCipher(byte[] key)
+        {
+            Aes aes = Aes.Create();
+            aes.Mode = CipherMode.ECB;
+            aes.Padding = PaddingMode.None;
+            aes.Key = key;
+            return aes;
         }
 
         /// <summary>
         /// XORs the AES counter-mode key stream that starts at counter iv into data.
         /// </summary>
-        private static void ApplyKeyStream(byte[] key, byte[] iv, byte[] data, int offset, int length)
+        private static void ApplyKeyStream(ICryptoTransform encryptor, byte[] iv, byte[] data, int offset, int length)
         {
-            using (Aes aes = Aes.Create())
+            byte[] counter = (byte[])iv.Clone();
+            byte[] keyStream = new byte[16];
+            for (int done = 0; done < length; done += 16)
             {
-                aes.Mode = CipherMode.ECB;
-                aes.Padding = PaddingMode.None;
-                aes.Key = key;
-                using (ICryptoTransform encryptor = aes.CreateEncryptor())
+                encryptor.TransformBlock(counter, 0, 16, keyStream, 0);
+                for (int i = 0; i < 16 && done + i < length; i++)
                 {
-                    byte[] counter = (byte[])iv.Clone();
-                    byte[] keyStream = new byte[16];
-                    for (int done = 0; done < length; done += 16)
-                    {
-                        encryptor.TransformBlock(counter, 0, 16, keyStream, 0);
-                        for (int i = 0; i < 16 && done + i < length; i++)
-                        {
-                            data[offset + done + i] ^= keyStream[i];
-                        }
-                        for (int i = 15; i >= 0 && ++counter[i] == 0; i--)
-                        {
-                        }
-                    }
+                    data[offset + done + i] ^= keyStream[i];
+                }
+                for (int i = 15; i >= 0 && ++counter[i] == 0; i--)
+                {
                 }
             }
         }
