@@ -29,7 +29,7 @@ namespace BulkExport.Tests
         [Fact]
         public void TwoPartiesComeOutAsInterleavedChannels()
         {
-            using (var converter = new AudioConverterFactory().CreateAudioConverter(2, 100))
+            using (var converter = new AudioConverterFactory().CreateAudioConverter(2))
             {
                 converter.InputFramePacket(0, InputDataType.PCMU, 10, 0, new byte[] { 0x00, 0x00 }, 2);
                 Assert.Equal(0u, converter.GetNumberOfAvailableSamples());
@@ -41,6 +41,24 @@ namespace BulkExport.Tests
                 Assert.Equal(8000u, format.nSamplesPerSec);
                 Assert.Equal(4, format.nBlockAlign);
                 Assert.Equal(new short[] { -32124, 8, -32124, 0 }, ReadAll(converter));
+            }
+        }
+
+        [Fact]
+        public void BufferingDelayHoldsOutputBackUntilThatMuchAudioOrFlush()
+        {
+            using (var converter = new AudioConverterFactory().CreateAudioConverter(1, 10))
+            {
+                converter.InputData(InputDataType.PCMU, new byte[40], 40);
+                Assert.Equal(0u, converter.GetNumberOfAvailableSamples());
+                converter.InputData(InputDataType.PCMU, new byte[40], 40);
+                Assert.Equal(80u, converter.GetNumberOfAvailableSamples());
+            }
+            using (var converter = new AudioConverterFactory().CreateAudioConverter(1, 10))
+            {
+                converter.InputData(InputDataType.PCMU, new byte[40], 40);
+                converter.Flush();
+                Assert.Equal(40u, converter.GetNumberOfAvailableSamples());
             }
         }
 

@@ -153,11 +153,10 @@ namespace BrariTo.AudioConverter.Net
                 byte numberOfParties);
 
             /// <summary>
-            /// This overload differs from the one above only by the extra delay argument. Both
-            /// resolve to the same export name, so they rely on the native side accepting either
-            /// argument list.
+            /// This overload differs from the one above by the extra delay argument, so it binds
+            /// to its own export, which takes that argument.
             /// </summary>
-            [DllImport(@"libBrariTo.AudioConverter.so", CallingConvention = CallingConvention.Cdecl)]
+            [DllImport(@"libBrariTo.AudioConverter.so", EntryPoint = "CreateAudioConverterWithDelay", CallingConvention = CallingConvention.Cdecl)]
             internal static extern nuint CreateAudioConverter(
                 byte numberOfParties,
                 uint initialBufferingDelayMs);

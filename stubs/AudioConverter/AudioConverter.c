@@ -4,8 +4,8 @@
  * G.711 mu-law (PCMU) and A-law (PCMA) frames, and RTP packets carrying payload type 0 or 8, to
  * 16-bit PCM at 8000 Hz, one output channel per party. Anything else is refused with a negative
  * status and a message for GetLastAudioConverterErrorMessage.
- * Both CreateAudioConverter imports reach this one export, so it cannot tell whether a buffering
- * delay was passed: the delay is ignored.
+ * A converter made with an initial buffering delay holds its output back until every party has
+ * that much audio, or until it is flushed.
  */
 #include <stdarg.h>
 #include <stdint.h>
@@ -32,6 +32,7 @@ typedef struct
 {
     unsigned char parties;
     int flushed;
+    size_t delayFrames;
     size_t readSamples;
     Channel *channels;
 } Converter;
@@ -164,7 +165,10 @@ static size_t AvailableFrames(const Converter *converter)
 
 static int AvailableSamples(const Converter *converter)
 {
-    return (int)(AvailableFrames(converter) * converter->parties - converter->readSamples);
+    size_t frames = AvailableFrames(converter);
+    if (!converter->flushed && frames < converter->delayFrames)
+        return 0;
+    return (int)(frames * converter->parties - converter->readSamples);
 }
 
 void GetLastAudioConverterErrorMessage(char *buffer, size_t bufferSize)
@@ -173,7 +177,7 @@ void GetLastAudioConverterErrorMessage(char *buffer, size_t bufferSize)
         snprintf(buffer, bufferSize, "%s", lastError);
 }
 
-uintptr_t CreateAudioConverter(unsigned char numberOfParties)
+uintptr_t CreateAudioConverterWithDelay(unsigned char numberOfParties, uint32_t initialBufferingDelayMs)
 {
     if (numberOfParties == 0)
     {
@@ -188,7 +192,13 @@ uintptr_t CreateAudioConverter(unsigned char numberOfParties)
         return 0;
     }
     converter->parties = numberOfParties;
+    converter->delayFrames = (size_t)initialBufferingDelayMs * SAMPLE_RATE / 1000;
     return (uintptr_t)converter;
+}
+
+uintptr_t CreateAudioConverter(unsigned char numberOfParties)
+{
+    return CreateAudioConverterWithDelay(numberOfParties, 0);
 }
 
 void DestroyAudioConverter(uintptr_t handle)
