@@ -25,6 +25,10 @@ namespace BulkExport.Tests
             var reader = new CacheFileIo(new LockableFile(new FileIdentifier("recorder-a", 42)));
             Assert.Equal(Block(1).Concat(Block(2)), reader.GetNextData(2));
             Assert.Empty(reader.GetNextData(1));
+            writer.AppendDataBlock(Block(3));
+            Assert.Empty(reader.GetNextData(2));
+            writer.AppendDataBlock(Block(4));
+            Assert.Equal(Block(3).Concat(Block(4)), reader.GetNextData(2));
             Assert.Empty(new CacheFileIo(new LockableFile(new FileIdentifier("recorder-b", 42))).GetNextData(1));
         }
 

@@ -575,6 +575,11 @@ namespace BulkExport
                     Directory.CreateDirectory(sPackageExportName);
 
                 pbCallsExported.Maximum = m_CurrentExportList.Length;
+                if((m_tExportingCalls.ThreadState & System.Threading.ThreadState.Unstarted) == 0)
+                {
+                    m_tExportingCalls = new Thread(new ThreadStart(ExportingCallsThread));
+                    m_tExportingCalls.CurrentUICulture = m_CultureInfo;
+                }
                 m_tExportingCalls.Start();
             }
         }
@@ -637,6 +642,8 @@ namespace BulkExport
                         }
                     }
                 }
+
+                m_iLastExportCallIDPosition = 0;
 
                 if(m_bExportRemoteCall == true)
                 {
@@ -1353,6 +1360,7 @@ namespace BulkExport
         {
             SendPackageStatusRequest(m_iCurrentExportPackageID, PACKAGE_COMPLETE);
             RemovePackageFromQueue(m_strAddress, m_strUsername, m_iCurrentExportPackageID);
+            m_bIsBulkExportComplete = true;
             TerminateApplication( false );
             DeleteCalls();
             RemoveLastPackageUsed();
@@ -1363,6 +1371,7 @@ namespace BulkExport
         {
             SendPackageStatusRequest(m_iCurrentExportPackageID, PACKAGE_COMPLETE);
             RemovePackageFromQueue(m_strAddress, m_strUsername, m_iCurrentExportPackageID);
+            m_bIsBulkExportComplete = true;
             TerminateApplication( false );
             RemoveLastPackageUsed();
             System.Windows.Application.Current.Shutdown();
@@ -1889,12 +1898,14 @@ namespace BulkExport
 						    {
                                 string strBEVersion = System.Text.Encoding.ASCII.GetString( pReturn, 0, pReturn.Length ).Replace("\0", "");
                                 string strApplicationVersion = AssemblyVersion();
-                                string strCallFamilyDownloadLocation = @"http://" + m_strAddress + "/static/installers/bulkexport.msi";
+                                string strCallFamilyDownloadLocation = (m_bUsingSSLConnection ? @"https://" : @"http://") + m_strAddress + "/static/installers/bulkexport.msi";
 
                                 if(!m_bVersionChecked &&
                                     !m_strVersionChecked.Equals(strBEVersion, StringComparison.Ordinal))
                                 {
-                                    int iCompare = String.Compare(strApplicationVersion, strBEVersion);
+                                    Version applicationVersion, beVersion;
+                                    int iCompare = Version.TryParse(strApplicationVersion, out applicationVersion) && Version.TryParse(strBEVersion, out beVersion)
+                                        ? applicationVersion.CompareTo(beVersion) : String.Compare(strApplicationVersion, strBEVersion);
 
                                     if(iCompare < 0)
                                     {
@@ -1931,13 +1942,16 @@ namespace BulkExport
                             if(System.BitConverter.ToUInt32(pReturn, 0) > 0)
                             {
                                 m_bIsPartialBrandedSystem = true;
-                                imgLogo.Source = new BitmapImage(new Uri(@"/Images/bulk_export.png", UriKind.Relative));
-                                this.imgLogo.Width = 96;
-                                this.imgLogo.Height = 97;                                
-                                Canvas.SetLeft(imgLogo, pAbout.Width / 2 - imgLogo.Width / 2);
-                                imgQuantify.Visibility = Visibility.Hidden;
-                                imgQuantify2.Visibility = Visibility.Hidden;
-                                SetupAboutInfo();
+                                Dispatcher.Invoke(new Action(() =>
+                                {
+                                    imgLogo.Source = new BitmapImage(new Uri(@"/Images/bulk_export.png", UriKind.Relative));
+                                    this.imgLogo.Width = 96;
+                                    this.imgLogo.Height = 97;
+                                    Canvas.SetLeft(imgLogo, pAbout.Width / 2 - imgLogo.Width / 2);
+                                    imgQuantify.Visibility = Visibility.Hidden;
+                                    imgQuantify2.Visibility = Visibility.Hidden;
+                                    SetupAboutInfo();
+                                }));
                             }
                             break;
 					    default:
@@ -2370,6 +2384,10 @@ namespace BulkExport
                     break;
                 }
             }
+
+            // The package isn't queued, so there is nothing to remove
+            if(i > iNumberOfPackages)
+                return;
 
             // Tidy up, move the entries above it down one
             i++; // First package we're going to move is the one after the one we delete

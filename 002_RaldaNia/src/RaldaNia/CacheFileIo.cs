@@ -22,6 +22,7 @@ namespace RaldaNia
         public byte[] GetNextData(int numberOfBlocks)
         {
             var data = new byte[BlockSize*numberOfBlocks];
+            long firstReadPosition = nextReadPosition;
 
             for (int i = 0; i < numberOfBlocks; i++)
             {
@@ -33,6 +34,7 @@ namespace RaldaNia
                 }
                 else
                 {
+                    nextReadPosition = firstReadPosition;
                     return new byte[0];
                 }
             }

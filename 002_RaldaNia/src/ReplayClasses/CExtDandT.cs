@@ -264,7 +264,7 @@ namespace ReplayClasses
 					iDays = 31;
 					break;
 				case 2:
-					if (Convert.ToInt32(m_sYear)%4 == 0)
+					if (DateTime.IsLeapYear(Convert.ToInt32(m_sYear)))
 					{
 						iDays = 29;
 					}
@@ -421,6 +421,12 @@ namespace ReplayClasses
 			{
 				iMilli = (int)(Math.Round((double) iMilli / (double) 100, 0) * 100);
 				oDateTime = oDateTime.AddMilliseconds(iMilli);
+			}
+
+			//rounding may move into the next month
+			if (oDateTime.Month != Convert.ToInt32(m_sMonth))
+			{
+				sMonthName = oDateTime.ToString("MMM", m_CultureInfo ?? CultureInfo.CurrentCulture);
 			}
 
 			ReinitialiseExtDandT(oDateTime);

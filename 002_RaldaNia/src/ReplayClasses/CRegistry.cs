@@ -44,6 +44,10 @@ namespace ReplayClasses
 			{
 				return objDefault;
 			}
+			finally
+			{
+				rkRegistryKey.Close();
+			}
 			
 		}
 		
@@ -54,9 +58,10 @@ namespace ReplayClasses
 			{
 				//	Setting
 
-				RegistryKey rkRegistrykey = m_rkBaseKey.CreateSubKey(m_strSubKey);
-
-				rkRegistrykey.SetValue(strKeyName,Value);
+				using (RegistryKey rkRegistrykey = m_rkBaseKey.CreateSubKey(m_strSubKey))
+				{
+					rkRegistrykey.SetValue(strKeyName,Value);
+				}
 
 				return true;
 			}
@@ -73,7 +78,7 @@ namespace ReplayClasses
 			try
 			{
 				//	Setting
-				RegistryKey rkRegistrykey = m_rkBaseKey.CreateSubKey(m_strSubKey);
+				RegistryKey rkRegistrykey = m_rkBaseKey.OpenSubKey(m_strSubKey, true);
 
 				if(rkRegistrykey == null)
 				{
@@ -81,7 +86,11 @@ namespace ReplayClasses
 					return true;
 				}
 				
-				rkRegistrykey.DeleteValue(strKeyName);
+				using (rkRegistrykey)
+				{
+					//A missing value is OK too
+					rkRegistrykey.DeleteValue(strKeyName, false);
+				}
 				return true;
 			}
 			catch

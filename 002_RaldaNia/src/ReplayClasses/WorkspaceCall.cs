@@ -194,7 +194,7 @@ namespace ReplayClasses
 
         /// <summary>
         /// Any exception from the constructor, including a call ID that is not numeric for
-        /// Convert.ToUInt32, is swallowed. callContainer stays null in that case.
+        /// Convert.ToUInt32, is logged. callContainer stays null in that case.
         /// </summary>
         public void BuildCallContainer(string strCallID, uint uiVersion, out CCallContainer callContainer)
         {
@@ -228,8 +228,9 @@ namespace ReplayClasses
                                                     true,
                                                     m_audioDurationModifierPercent);
             }
-            catch (System.Exception)
+            catch (System.Exception e)
             {
+                log.Error("Failed to build the call container for call " + strCallID, e);
             }
         }
 
