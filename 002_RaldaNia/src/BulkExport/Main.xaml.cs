@@ -489,6 +489,7 @@ namespace BulkExport
 
                 if (GetLastUsedList(m_strAddress, m_strUsername) || SendGetPackageListRequest(m_strUsername, true))
                 {
+                    m_Searching.Stop();
                     ShowSection(pBulkExport);
                     StartExport();
                 }
@@ -579,6 +580,7 @@ namespace BulkExport
                 {
                     m_tExportingCalls = new Thread(new ThreadStart(ExportingCallsThread));
                     m_tExportingCalls.CurrentUICulture = m_CultureInfo;
+                    m_bIsBulkExportComplete = false;
                 }
                 m_tExportingCalls.Start();
             }
