@@ -200,7 +200,6 @@ namespace BulkExport
 		public MainWindow()
         {
             InitializeComponent();
-            int iDisplay = 1;
             m_ExportingCallContainer = null;
 
             m_Communications = new CCommunications("Bulk Export App");
@@ -286,15 +285,12 @@ namespace BulkExport
 
             GetWindowPosition();
 
-            if(iDisplay == 1)
-            {
-                GetCommandLineArgs();
-                SetupWindow();
-                SetSampleResources();
-                SetCanvasBackgroundsAndBorder();
-                SetProgressBarColours();
-                Visibility = Visibility.Visible;
-            }
+            GetCommandLineArgs();
+            SetupWindow();
+            SetSampleResources();
+            SetCanvasBackgroundsAndBorder();
+            SetProgressBarColours();
+            Visibility = Visibility.Visible;
 	    }
 
         private void TerminateApplication(bool bForceClose)
@@ -955,7 +951,7 @@ namespace BulkExport
 
             if(m_Communications.IsAuthenticated()
                 && pReturn != null && pReturn.Length != 0
-                && (int)uiResult == CHUNK_ID_AUDIO_DURATION_MODIFIER_PERCENT )
+                && uiResult == CHUNK_ID_AUDIO_DURATION_MODIFIER_PERCENT )
             {
                 //data is int
                 int percent = System.BitConverter.ToInt32(pReturn, 0);
@@ -990,7 +986,7 @@ namespace BulkExport
 
             if( m_Communications.IsAuthenticated()
                 && pReturn != null && pReturn.Length != 0
-                && (int)uiResult == CHUNK_ID_QUANTIFY_DIRECTORY )
+                && uiResult == CHUNK_ID_QUANTIFY_DIRECTORY )
             {
                 // data is not encrypted directory name
                 m_strQuantifyDir = System.Text.Encoding.UTF8.GetString( pReturn );
@@ -1025,7 +1021,7 @@ namespace BulkExport
 
             if(m_Communications.IsAuthenticated()
              && pReturn != null && pReturn.Length != 0
-             && (int)uiResult == CHUNK_ID_GET_RECORDER_DETAILS)
+             && uiResult == CHUNK_ID_GET_RECORDER_DETAILS)
             {
                 // data is not encrypted
                 strData = System.Text.Encoding.UTF8.GetString(pReturn);
@@ -1179,10 +1175,10 @@ namespace BulkExport
             {
                 // PROGRESSBAR size
                 pbExportingCall.Value = m_ExportingCallContainer.GetExportProgress();
-                pbCallsExported.Value = (float)m_iExportPosition;
+                pbCallsExported.Value = m_iExportPosition;
 
                 // TITLE BAR size
-                double dPercentageComplete = Math.Round((double)pbCallsExported.Value / (double)pbCallsExported.Maximum * 100);
+                double dPercentageComplete = Math.Round(pbCallsExported.Value / pbCallsExported.Maximum * 100);
                 if(m_iCTIExportPosition != 0)
                     lblExportingCall.Content = string.Format(strings.IDS_DOWNLOADING_CTI_CALL_NUMBER, m_iExportPosition, m_iCTIExportPosition, m_ExportingCallContainer.CTIAudioCallsList.Count);
                 else
@@ -1607,7 +1603,7 @@ namespace BulkExport
         {
             // Login if we hit the enter button in one of the login fields and we're focussed
             // on one of those fields.
-            if( e.Key == Key.Return || e.Key == Key.Return )
+            if( e.Key == Key.Return )
             {
                 if( sender == txtRecorder )
                     txtUsername.Focus();
@@ -1713,14 +1709,14 @@ namespace BulkExport
             uint uiCmdType = 0;
             bool bResult = false;
             byte[] pReturn = null;
-            bool bFinished = true;
+            bool bReading = true;
 
             // Special case to get all of the ids...
             uiCmdType = m_Communications.Request(out pReturn, m_strAddress, "quantify", "?id=bulkexport"
                 + "&action=getsessionlistavailable"
                 + "&SessionID=" + m_strSessionID);
 
-            while(bFinished)
+            while(bReading)
             {
                 if(uiCmdType == CHUNK_ID_AVAILABLE_LIST)
                 {
@@ -1728,7 +1724,7 @@ namespace BulkExport
                     m_iDatabaseID = System.BitConverter.ToInt32(pReturn, 4);
                     m_iMediaID = System.BitConverter.ToInt32(pReturn, 4);
                     m_iCurrentExportPackageID = System.BitConverter.ToInt32(pReturn, 8);
-                    int iCallCount = System.BitConverter.ToInt32(pReturn, CHUNK_ID_LIVEACQUIREDETAILS);
+                    int iCallCount = System.BitConverter.ToInt32(pReturn, 12);
 
                     SetRegistryValue(m_strAddress, sUsername, "ExportPackageIDNumber", m_iCurrentExportPackageID, false);
                     SetRegistryValue(m_strAddress, sUsername, "DatabaseID", m_iDatabaseID, false);
@@ -1738,7 +1734,7 @@ namespace BulkExport
 
                     m_CurrentExportList = new CExportItem[iCallCount];
 
-                    int iIndex = CHUNK_ID_LOGIN_INVALID;
+                    int iIndex = 16;
                     int iStrLength = 0;
                     for(int x = 0; x < iCallCount; ++x)
                     {
@@ -1798,22 +1794,22 @@ namespace BulkExport
                         AddPackageToQueue(m_strAddress, sUsername, m_iCurrentExportPackageID);
                     }
 
-                    bFinished = false;
+                    bReading = false;
                 }
                 else if(uiCmdType == CHUNK_ID_NO_LISTS_AVAILABLE)
                 {
-                    bFinished = false;
+                    bReading = false;
                 }
                 else
                 {
                     i++;
                     if(i == 5)
                     {
-                        bFinished = false;
+                        bReading = false;
                     }
                 }
 
-                if(bFinished == true)
+                if(bReading == true)
                     uiCmdType = m_Communications.ReadChunk( out pReturn );
             }
 
@@ -1836,7 +1832,7 @@ namespace BulkExport
 		    uint uiCmdType = 0;
 		    int iReturnValue = LS_LOGIN_VALID;
 		    byte[] pReturn = null;
-		    bool bFinished = true;
+		    bool bReading = true;
 
             if(!m_bExportRemoteCall && !m_bLoggedIn)
                 SetupLanguageCultureInfo();
@@ -1856,7 +1852,7 @@ namespace BulkExport
             {
                 log.ErrorFormat("Failed to send login request: {0}", e);
                 iReturnValue = LS_SERVER_UNAVAILABLE;
-                bFinished = false;
+                bReading = false;
             }
 
 		    if(!m_Communications.IsAuthenticated())
@@ -1865,7 +1861,7 @@ namespace BulkExport
             }
 		    else
             {
-			    while( bFinished )
+			    while( bReading )
 			    {
 				    switch( uiCmdType )
 				    {
@@ -1873,18 +1869,18 @@ namespace BulkExport
                         // if we try to log in in QMix.
 					    case CHUNK_ID_ERROR:
 						    iReturnValue = LS_SERVER_UNAVAILABLE; 
-						    bFinished = false;
+						    bReading = false;
 						    break;
 					    // Get the deatils for the request		
 					    case CHUNK_ID_LOGIN_SESSION_ID:						    
 						    m_strSessionID = System.Text.Encoding.ASCII.GetString( pReturn, 0, SIZE_SESSION_ID - 1 ).Replace("\0", "");
-						    bFinished = false;
+						    bReading = false;
 
 						    break;
 					    // Login Invalid - Notify user.	
 					    case CHUNK_ID_LOGIN_INVALID:
 						    iReturnValue = LS_INVALID_LOGIN;
-						    bFinished = false;
+						    bReading = false;
 
                             break;
 
@@ -1892,7 +1888,7 @@ namespace BulkExport
                             if(System.BitConverter.ToUInt32(pReturn, 0) <= 0)
                             {
                                 iReturnValue = LS_NO_EXPORT_PERMISSION;
-                                bFinished = false;
+                                bReading = false;
                             }
                             break;
 
@@ -1900,7 +1896,7 @@ namespace BulkExport
 						    {
                                 string strBEVersion = System.Text.Encoding.ASCII.GetString( pReturn, 0, pReturn.Length ).Replace("\0", "");
                                 string strApplicationVersion = AssemblyVersion();
-                                string strCallFamilyDownloadLocation = (m_bUsingSSLConnection ? @"https://" : @"http://") + m_strAddress + "/static/installers/bulkexport.msi";
+                                string strInstallerLocation = (m_bUsingSSLConnection ? @"https://" : @"http://") + m_strAddress + "/static/installers/bulkexport.msi";
 
                                 if(!m_bVersionChecked &&
                                     !m_strVersionChecked.Equals(strBEVersion, StringComparison.Ordinal))
@@ -1914,7 +1910,7 @@ namespace BulkExport
                                         // strApplicationVersion is older than the recorder version
                                         if(System.Windows.MessageBox.Show(string.Format(strings.IDS_LATER_VERSION_UPDATE, strBEVersion, strBEVersion), strings.IDS_BULK_EXPORT_TITLE, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                                         {
-                                            Process.Start(strCallFamilyDownloadLocation);
+                                            Process.Start(strInstallerLocation);
                                             System.Windows.Application.Current.Shutdown();
                                         }
                                     }
@@ -1922,7 +1918,7 @@ namespace BulkExport
                                     {
                                         if(System.Windows.MessageBox.Show(string.Format(strings.IDS_NEWER_VERSION_UPDATE, strBEVersion, strBEVersion), strings.IDS_BULK_EXPORT_TITLE, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                                         {
-                                            Process.Start(strCallFamilyDownloadLocation);
+                                            Process.Start(strInstallerLocation);
                                             System.Windows.Application.Current.Shutdown();
                                         }
                                         else
@@ -1960,12 +1956,12 @@ namespace BulkExport
 						    i++;
 						    if( i == 5 )
 						    {
-							    bFinished = false;
+							    bReading = false;
 						    }
 						    break;
 				    }
 
-				    if( bFinished == true )
+				    if( bReading == true )
 					    uiCmdType = m_Communications.ReadChunk( out pReturn );
 			    }
             }
@@ -2027,9 +2023,9 @@ namespace BulkExport
 
             uint uiCmdType = 0;
             byte[] pReturn = null;
-            bool bFinished = true;
+            bool bReading = true;
             int iReturnValue = RS_REPLAY_QUEUED;
-            bool bAudioEncrpyted = false;
+            bool bDoCallAuthentication = false;
 
             string sLocalOrDifferentAddress = (sAddress != "" && sAddress != null ? sAddress : m_strAddress);
 
@@ -2039,19 +2035,19 @@ namespace BulkExport
                 + "&itemid=" + callID.ToString()
                 + "&databaseid=" + iDatabaseID.ToString());
 
-            while(bFinished && m_bIsApplicationClosing == false)
+            while(bReading && m_bIsApplicationClosing == false)
             {
                 switch(uiCmdType)
                 {
                     case CHUNK_ID_LOGINEXPIRED:
                         iReturnValue = RS_LOGIN_EXPIRED;
-                        bFinished = false;
+                        bReading = false;
                         break;
                     case CHUNK_ID_ERROR:
-                        bFinished = false;
+                        bReading = false;
                         break;
                     case CHUNK_ID_ARCHIVE_MEDIA_ERROR:
-                        bFinished = false;
+                        bReading = false;
                         break;
                     case CHUNK_ID_MAXCALLLENGTH:
                         m_uiMaximumCallLength = System.BitConverter.ToUInt32(pReturn, 0);
@@ -2059,18 +2055,18 @@ namespace BulkExport
 
                     case CHUNK_ID_CALLSTATUS:
                         {
-                            uint uiChannels = System.BitConverter.ToUInt16(pReturn, 0);
-                            uint uiBits = System.BitConverter.ToUInt16(pReturn, 2);
+                            uint uiStatus = System.BitConverter.ToUInt16(pReturn, 0);
+                            uint uiVersion = System.BitConverter.ToUInt16(pReturn, 2);
 
-                            switch(uiChannels)
+                            switch(uiStatus)
                             {
                                 case RS_IN_PROGRESS:
-                                    m_ExportingCallContainer = new CCallContainer((ushort)uiBits, false, true, false, false, 100.0, 100.0, bAudioEncrpyted, false, false, m_uiMaximumCallLength, 100.0f, 100.0, false, false, false, m_rmSampleResources, 0, m_strPackageType, sLocalOrDifferentAddress, callID, m_CultureInfo, m_ResourceManager,true,0);
+                                    m_ExportingCallContainer = new CCallContainer((ushort)uiVersion, false, true, false, false, 100.0, 100.0, bDoCallAuthentication, false, false, m_uiMaximumCallLength, 100.0f, 100.0, false, false, false, m_rmSampleResources, 0, m_strPackageType, sLocalOrDifferentAddress, callID, m_CultureInfo, m_ResourceManager,true,0);
                                     m_ExportingCallContainer.ExportCTIAudioCallsOnly = m_bExportCTIAudioCallsOnly;
                                     break;
                                 case RS_REPLAY_COMPLETE:
-                                    iReturnValue = (int)uiChannels;
-                                    bFinished = false;
+                                    iReturnValue = (int)uiStatus;
+                                    bReading = false;
                                     break;
                                 case RS_CALL_NOT_AVAILABLE:
                                 case RS_NOT_LICENSED:
@@ -2079,8 +2075,8 @@ namespace BulkExport
                                 case RS_TOO_MANY_REQUESTS:
                                 case RS_RECORDER_NOT_LICENSED:
                                 case RS_NAS_NOT_CONNECTED:
-                                    bFinished = false;
-                                    iReturnValue = (int)uiChannels;
+                                    bReading = false;
+                                    iReturnValue = (int)uiStatus;
                                     break;
 
                             }
@@ -2090,9 +2086,9 @@ namespace BulkExport
                     case CHUNK_ID_CALLAUTHENTICATION_LICENSED:
                         m_uiCallAuthLicensed = System.BitConverter.ToUInt32(pReturn, 0);
                         if (m_uiCallAuthLicensed > 0)
-                            bAudioEncrpyted = true;
+                            bDoCallAuthentication = true;
                         else
-                            bAudioEncrpyted = false;
+                            bDoCallAuthentication = false;
                         break;
                     case CHUNK_ID_CALLDATA:
                         if(m_ExportingCallContainer != null)
@@ -2104,26 +2100,26 @@ namespace BulkExport
                                     {
                                         if (m_ExportingCallContainer.AddData(pReturn) != 0)
                                         {
-                                            bFinished = false;
+                                            bReading = false;
                                             iReturnValue = CD_INVALID_STREAM;
                                         }
                                     }
                                     catch (AudioTranscodingServiceMissingUrlException) {
                                         log.Error("Bulk Export of Pritatro Astro P25 calls not supported");
-                                        bFinished = false;
-                                        iReturnValue = 100;
+                                        bReading = false;
+                                        iReturnValue = CD_INVALID_STREAM;
                                     }
                                     catch(System.OutOfMemoryException oex)
                                     {
                                         log.Error("ERROR Not possible to export CallId: " + callID.ToString() + " due to its size & format! Error Message: " + oex.Message);
-                                        bFinished = false;
-                                        iReturnValue = 100;
+                                        bReading = false;
+                                        iReturnValue = CD_INVALID_STREAM;
                                     }
                                     catch (Exception e) 
                                     {
                                         log.Error("Failed to decode audio CallId: " + callID.ToString() + " Error Message: " + e.Message);
-                                        bFinished = false;
-                                        iReturnValue = 100; 
+                                        bReading = false;
+                                        iReturnValue = CD_INVALID_STREAM;
                                     }
                                 }
                             }
@@ -2133,17 +2129,17 @@ namespace BulkExport
                     case CHUNK_ID_CALLEXPORT:
                         if (System.BitConverter.ToUInt32(pReturn, 0) <= 0)
                         {
-                            bFinished = false;
+                            bReading = false;
                             iReturnValue = RS_NO_PERMISSION;
                         }
                         break;
                     case CHUNK_ID_UNDEFINED:
-                        bFinished = false;
+                        bReading = false;
                         iReturnValue = CD_COMMS_ERROR;
                         break;
                 }
 
-                if(bFinished && m_bIsApplicationClosing == false)
+                if(bReading && m_bIsApplicationClosing == false)
                     uiCmdType = m_Communications.ReadChunk(out pReturn);
             }
 
