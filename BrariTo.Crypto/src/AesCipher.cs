@@ -22,7 +22,7 @@ namespace BrariTo.Crypto
             // block.
             if (plaintext == null) { throw new ArgumentNullException("plaintext"); }
 
-            CheckKeyAndIv(key);
+            CheckKey(key);
 
             using (AesManaged algorithm = new AesManaged())
             {
@@ -62,7 +62,7 @@ namespace BrariTo.Crypto
             if (cipherText == null) { throw new ArgumentNullException("cipherText"); }
             if (cipherText.Length == 0) { throw new ArgumentException("Cipher text cannot be empty", "cipherText"); }
 
-            CheckKeyAndIv(key);
+            CheckKey(key);
 
             // Wrong key size, a short IV and bad padding all surface as
             // InvalidCipheredDataException; a non-Base64 key still throws FormatException.
@@ -99,7 +99,7 @@ namespace BrariTo.Crypto
 		/// Checks only that a key is present; its format and size are checked when it is decoded
 		/// and assigned.
 		/// </summary>
-		private static void CheckKeyAndIv(string key)
+		private static void CheckKey(string key)
 		{
 			if (key == null) { throw new ArgumentNullException("key"); }
 			if (key.Length == 0) { throw new ArgumentException("Key cannot be empty", "key"); }

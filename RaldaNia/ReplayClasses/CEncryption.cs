@@ -176,7 +176,7 @@ namespace ReplayClasses
 		{
 			bool bResult = true;
 			int iIndex = 0;
-			uint unPasswordLength = 0;
+			uint unCharacter = 0;
 			uint unNextPasswordLength = 0;
 			uint unLength = 0;
 
@@ -203,9 +203,9 @@ namespace ReplayClasses
 						{
 							for (int i = 0; i < unLength && bResult; i++)
 							{
-								if (GetIndex(szEncryptedText[i], ref unPasswordLength))
+								if (GetIndex(szEncryptedText[i], ref unCharacter))
 								{
-									iIndex = (int) unPasswordLength;
+									iIndex = (int) unCharacter;
 									iIndex -= i;
 
 									//wrap it around
@@ -214,36 +214,36 @@ namespace ReplayClasses
 										iIndex += 66;
 									}
 
-									unPasswordLength = (uint) iIndex;
-									if (unPasswordLength >= 0 && unPasswordLength <= 9)
+									unCharacter = (uint) iIndex;
+									if (unCharacter >= 0 && unCharacter <= 9)
 									{
-										unPasswordLength += '0';
+										unCharacter += '0';
 									}
-									else if (unPasswordLength >= 10 && unPasswordLength < 36)
+									else if (unCharacter >= 10 && unCharacter < 36)
 									{
-										unPasswordLength = 'A' + (unPasswordLength - 10);
+										unCharacter = 'A' + (unCharacter - 10);
 									}
-									else if (unPasswordLength >= 36 && unPasswordLength < 62)
+									else if (unCharacter >= 36 && unCharacter < 62)
 									{
-										unPasswordLength = 'a' + (unPasswordLength - 36);
+										unCharacter = 'a' + (unCharacter - 36);
 									}
-									else if (unPasswordLength == 62)
+									else if (unCharacter == 62)
 									{
-										unPasswordLength = '-';
+										unCharacter = '-';
 									}
-									else if (unPasswordLength == 63)
+									else if (unCharacter == 63)
 									{
-										unPasswordLength = '_';
+										unCharacter = '_';
 									}
-									else if (unPasswordLength == 64)
+									else if (unCharacter == 64)
 									{
-										unPasswordLength = '@';
+										unCharacter = '@';
 									}
-									else if (unPasswordLength == 65)
+									else if (unCharacter == 65)
 									{
-										unPasswordLength = '.';
+										unCharacter = '.';
 									}
-									szPlainText[i] = Convert.ToChar(unPasswordLength);
+									szPlainText[i] = Convert.ToChar(unCharacter);
 								}
 								else
 								{
@@ -275,9 +275,9 @@ namespace ReplayClasses
 					{
 						for (int i = 0; i < unLength && bResult; i++)
 						{
-							if (GetIndex(szEncryptedText[i], ref unPasswordLength))
+							if (GetIndex(szEncryptedText[i], ref unCharacter))
 							{
-								iIndex = (int) unPasswordLength;
+								iIndex = (int) unCharacter;
 								iIndex -= i;
 
 								//wrap it around
@@ -286,36 +286,36 @@ namespace ReplayClasses
 									iIndex += 66;
 								}
 
-								unPasswordLength = (uint) iIndex;
-								if (unPasswordLength >= 0 && unPasswordLength <= 9)
+								unCharacter = (uint) iIndex;
+								if (unCharacter >= 0 && unCharacter <= 9)
 								{
-									unPasswordLength += '0';
+									unCharacter += '0';
 								}
-								else if (unPasswordLength >= 10 && unPasswordLength < 36)
+								else if (unCharacter >= 10 && unCharacter < 36)
 								{
-									unPasswordLength = 'A' + (unPasswordLength - 10);
+									unCharacter = 'A' + (unCharacter - 10);
 								}
-								else if (unPasswordLength >= 36 && unPasswordLength < 62)
+								else if (unCharacter >= 36 && unCharacter < 62)
 								{
-									unPasswordLength = 'a' + (unPasswordLength - 36);
+									unCharacter = 'a' + (unCharacter - 36);
 								}
-								else if (unPasswordLength == 62)
+								else if (unCharacter == 62)
 								{
-									unPasswordLength = '-';
+									unCharacter = '-';
 								}
-								else if (unPasswordLength == 63)
+								else if (unCharacter == 63)
 								{
-									unPasswordLength = '_';
+									unCharacter = '_';
 								}
-								else if (unPasswordLength == 64)
+								else if (unCharacter == 64)
 								{
-									unPasswordLength = '@';
+									unCharacter = '@';
 								}
-								else if (unPasswordLength == 65)
+								else if (unCharacter == 65)
 								{
-									unPasswordLength = '.';
+									unCharacter = '.';
 								}
-								szPlainText[i] = Convert.ToChar(unPasswordLength);
+								szPlainText[i] = Convert.ToChar(unCharacter);
 							}
 							else
 							{

@@ -6,8 +6,6 @@ using System.Resources;
 using System.Threading;
 using System.Windows;
 
-using ReplayClasses;
-
 namespace ReplayClasses
 {
     /// <summary>
@@ -101,13 +99,10 @@ namespace ReplayClasses
                     if (IsWorkspaceCallAvailable(ref oFileManager, ref strCallID))
                     {
                         log.Info("Call(" + strCallID + ") available, retrieving from workspace");
-                        uint uiVersion = 0;
-
-                        ushort uiNewVersion = oFileManager.ReadCallVersion(strCallID);
-                        uiVersion = uiNewVersion;
+                        ushort uiVersion = oFileManager.ReadCallVersion(strCallID);
                         // A version of 0 builds no container. StoreWorkspaceCall still reads the
                         // data but then returns false because the container is null.
-                        if (uiNewVersion != 0)
+                        if (uiVersion != 0)
                         {
                             BuildCallContainer(strCallID, uiVersion, out callContainer);
                         }

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using BrariTo;
 using BrariTo.AudioConverter.Net;
 
